@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using FastLauncher.Core;
+using Localization = FastLauncher.Core.Localization;
 
 namespace FastLauncher
 {
