@@ -67,6 +67,7 @@ namespace FastLauncher.Core
                 // Шаг 1: Загружаем список файлов с сервера
                 StatusChanged?.Invoke(this, Localization.Get("LoadingFileList"));
                 var serverFiles = await GetServerFileListAsync(fullCheck, cancellationToken);
+                cancellationToken.ThrowIfCancellationRequested();
 
                 if (serverFiles == null)
                 {
@@ -158,7 +159,7 @@ namespace FastLauncher.Core
             {
                 result.ErrorMessage = ex.Message;
                 LogMessage?.Invoke(this, $"Ошибка: {ex.Message}");
-                StatusChanged?.Invoke(this, Localization.Get("CheckError"));
+                StatusChanged?.Invoke(this, Localization.Get("CheckError", ex.Message));
                 return result;
             }
         }
@@ -661,6 +662,7 @@ namespace FastLauncher.Core
                         progressCallback?.Invoke(downloadedBytes, totalBytes);
                     }
 
+                    await fileStream.FlushAsync(cancellationToken);
                     var fileInfo = new FileInfo(localPath);
                     return new DownloadResult { Success = true, FileSize = fileInfo.Length };
                 }
@@ -772,6 +774,7 @@ namespace FastLauncher.Core
                         }
                     }
 
+                    await fileStream.FlushAsync(cancellationToken);
                     var fileInfo = new FileInfo(localPath);
                     LogMessage?.Invoke(this, $"✅ Лаунчер загружен успешно: {fileInfo.Length} байт");
 

@@ -61,7 +61,7 @@ namespace FastLauncher.Core
         
         public string GetLocalPath(string gameDirectory)
         {
-            var normalizedFileName = FileName.Replace('/', '\\');
+            var normalizedFileName = FileName.Replace('/', System.IO.Path.DirectorySeparatorChar);
             var localPath = gameDirectory == "." ? normalizedFileName : System.IO.Path.Combine(gameDirectory, normalizedFileName);
             EnsureInsideDirectory(gameDirectory, localPath);
             return localPath;
