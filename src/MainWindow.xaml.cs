@@ -396,12 +396,14 @@ namespace FastLauncher
             
             // Сбрасываем состояние UI перед началом проверки
             ResetProgress();
+            var succeeded = false;
 
             try
             {
-                // A failed result with an empty ErrorMessage shows nothing and still falls through
-                // to the completion panel in finally.
+                // A failed result with an empty ErrorMessage shows nothing and, like any failure,
+                // no completion panel in finally.
                 var result = await _fileChecker.CheckFilesAsync(fullCheck, _cancellationTokenSource.Token);
+                succeeded = result.Success;
 
                 if (result.Success)
                 {
@@ -454,11 +456,10 @@ namespace FastLauncher
                 // checking panel while this flag is true.
                 _isOperationRunning = false;
                 
-                // Показываем панель завершения только если операция НЕ была отменена (загрузка не была прервана)
-                if (!_cancellationTokenSource?.Token.IsCancellationRequested == true)
+                // Показываем панель завершения только если проверка успешна и НЕ была отменена (загрузка не была прервана)
+                if (succeeded && !_cancellationTokenSource?.Token.IsCancellationRequested == true)
                 {
-                    // The completion panel appears after any run that was not cancelled, including
-                    // ones that ended with an error message.
+                    // A failed result or an exception leaves the logo instead of the completion panel.
                     ShowCompletionPanel();
                 }
                 

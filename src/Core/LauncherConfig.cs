@@ -8,9 +8,9 @@ namespace FastLauncher.Core
     {
         private static readonly string ConfigPath = "launcher_config.json";
         
-        public string QuickUpdateUrl { get; set; } = "http://203.0.113.10/update/update.xml";
-        public string FullUpdateUrl { get; set; } = "http://203.0.113.10/update/Fullupdate.xml";
-        public string FileDownloadBaseUrl { get; set; } = "http://203.0.113.10/update/files/";
+        public string QuickUpdateUrl { get; set; } = "https://203.0.113.10/update/update.xml";
+        public string FullUpdateUrl { get; set; } = "https://203.0.113.10/update/Fullupdate.xml";
+        public string FileDownloadBaseUrl { get; set; } = "https://203.0.113.10/update/files/";
         public string GameDirectory { get; set; } = ".";
         public string GameExecutablePath { get; set; } = @"SolnoFen/l2.exe";
         

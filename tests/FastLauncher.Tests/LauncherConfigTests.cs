@@ -15,6 +15,7 @@ namespace FastLauncher.Tests
             try
             {
                 var defaults = new LauncherConfig();
+                Assert.All(new[] { defaults.QuickUpdateUrl, defaults.FullUpdateUrl, defaults.FileDownloadBaseUrl }, url => Assert.StartsWith("https://", url));
                 Assert.Equal(defaults.QuickUpdateUrl, LauncherConfig.Load().QuickUpdateUrl);
 
                 File.WriteAllText("launcher_config.json", "{ broken");
