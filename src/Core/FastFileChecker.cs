@@ -50,8 +50,7 @@ namespace FastLauncher.Core
             _downloadSemaphore = new SemaphoreSlim(_config.MaxConcurrentDownloads, _config.MaxConcurrentDownloads);
             _hashSemaphore = new SemaphoreSlim(_config.MaxConcurrentHashChecks, _config.MaxConcurrentHashChecks);
 
-            var initMsg = $"FastFileChecker инициализирован. Потоков загрузки: {_config.MaxConcurrentDownloads}, потоков хэширования: {_config.MaxConcurrentHashChecks}";
-            LogMessage?.Invoke(this, initMsg);
+            LogMessage?.Invoke(this, $"FastFileChecker инициализирован. Потоков загрузки: {_config.MaxConcurrentDownloads}, потоков хэширования: {_config.MaxConcurrentHashChecks}");
         }
 
         /// <summary>
@@ -170,8 +169,7 @@ namespace FastLauncher.Core
         private async Task<List<GameFileInfo>> GetServerFileListAsync(bool fullCheck, CancellationToken cancellationToken)
         {
             var url = fullCheck ? _config.FullUpdateUrl : _config.QuickUpdateUrl;
-            var urlMsg = $"Загрузка XML: {url}";
-            LogMessage?.Invoke(this, urlMsg);
+            LogMessage?.Invoke(this, $"Загрузка XML: {url}");
 
             using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             timeoutCts.CancelAfter(TimeSpan.FromSeconds(30)); // Таймаут 30 секунд
@@ -181,41 +179,35 @@ namespace FastLauncher.Core
                 LogMessage?.Invoke(this, "Отправка HTTP запроса...");
                 string xmlContent = await _httpClient.GetStringAsync(url, timeoutCts.Token);
 
-                var contentMsg = $"Получен ответ, размер: {xmlContent.Length} символов";
-                LogMessage?.Invoke(this, contentMsg);
+                LogMessage?.Invoke(this, $"Получен ответ, размер: {xmlContent.Length} символов");
 
                 if (string.IsNullOrEmpty(xmlContent))
                 {
-                    var errMsg = "Ошибка: Пустой ответ от сервера";
-                    LogMessage?.Invoke(this, errMsg);
+                    LogMessage?.Invoke(this, "Ошибка: Пустой ответ от сервера");
                     return null;
                 }
 
                 LogMessage?.Invoke(this, $"Парсинг XML...");
                 var fileList = ParseXmlFileList(xmlContent);
-                var procMsg = $"XML успешно обработан, найдено файлов: {fileList.Count}";
-                LogMessage?.Invoke(this, procMsg);
+                LogMessage?.Invoke(this, $"XML успешно обработан, найдено файлов: {fileList.Count}");
 
                 return fileList;
             }
             catch (TaskCanceledException ex)
             {
-                var timeoutMsg = $"Таймаут загрузки XML: {ex.Message}";
-                LogMessage?.Invoke(this, timeoutMsg);
+                LogMessage?.Invoke(this, $"Таймаут загрузки XML: {ex.Message}");
                 LogMessage?.Invoke(this, "Проверьте подключение к интернету и доступность сервера");
                 return null;
             }
             catch (HttpRequestException ex)
             {
-                var httpMsg = $"Ошибка HTTP запроса: {ex.Message}";
-                LogMessage?.Invoke(this, httpMsg);
+                LogMessage?.Invoke(this, $"Ошибка HTTP запроса: {ex.Message}");
                 LogMessage?.Invoke(this, "Возможные причины: сервер недоступен, проблемы с DNS, блокировка файрволом");
                 return null;
             }
             catch (Exception ex)
             {
-                var unexpectedMsg = $"Неожиданная ошибка загрузки XML: {ex.GetType().Name}: {ex.Message}";
-                LogMessage?.Invoke(this, unexpectedMsg);
+                LogMessage?.Invoke(this, $"Неожиданная ошибка загрузки XML: {ex.GetType().Name}: {ex.Message}");
                 LogMessage?.Invoke(this, $"Стек вызовов: {ex.StackTrace}");
                 return null;
             }
@@ -234,13 +226,11 @@ namespace FastLauncher.Core
                 
                 // Логируем первые 500 символов XML для отладки
                 var preview = xmlContent.Substring(0, Math.Min(500, xmlContent.Length));
-                var previewMsg = $"Первые 500 символов XML: {preview}";
-                LogMessage?.Invoke(this, previewMsg);
+                LogMessage?.Invoke(this, $"Первые 500 символов XML: {preview}");
                 
                 var xmlDoc = XDocument.Parse(xmlContent);
                 var fileElements = xmlDoc.Descendants("file");
-                var elementsMsg = $"Найдено элементов <file>: {fileElements.Count()}";
-                LogMessage?.Invoke(this, elementsMsg);
+                LogMessage?.Invoke(this, $"Найдено элементов <file>: {fileElements.Count()}");
                 
                 int processed = 0;
                 int skipped = 0;
@@ -320,13 +310,11 @@ namespace FastLauncher.Core
                     }
                 }
                 
-                var finalMsg = $"Парсинг завершен: обработано {processed}, добавлено {fileList.Count}, пропущено {skipped}";
-                LogMessage?.Invoke(this, finalMsg);
+                LogMessage?.Invoke(this, $"Парсинг завершен: обработано {processed}, добавлено {fileList.Count}, пропущено {skipped}");
             }
             catch (Exception ex)
             {
-                var parseMsg = $"Ошибка парсинга XML: {ex.GetType().Name}: {ex.Message}";
-                LogMessage?.Invoke(this, parseMsg);
+                LogMessage?.Invoke(this, $"Ошибка парсинга XML: {ex.GetType().Name}: {ex.Message}");
                 LogMessage?.Invoke(this, $"Стек вызовов: {ex.StackTrace}");
             }
 
