@@ -56,10 +56,6 @@ namespace FastLauncher
             // handler.
             if (exception == null) return;
             
-            // The composed message with context and stack trace is built here but only the
-            // exception message is shown to the user below.
-            string logMessage = $"{context}: {exception.Message}\n{exception.StackTrace}";
-            
             // Показываем пользователю дружественное сообщение об ошибке
             MessageBox.Show(
                 $"Произошла ошибка: {exception.Message}\n\nПриложение продолжит работу.",
