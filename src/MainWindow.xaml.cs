@@ -19,7 +19,8 @@ namespace FastLauncher
         /// Exactly three slots, matching the three fixed progress rows in the XAML; ResetAllSlots
         /// and UpdateSlotProgress also assume indexes 0 to 2.
         /// </summary>
-        private readonly DownloadSlot[] _downloadSlots = new DownloadSlot[3];        private CancellationTokenSource? _cancellationTokenSource;
+        private readonly DownloadSlot[] _downloadSlots = new DownloadSlot[3];
+        private CancellationTokenSource? _cancellationTokenSource;
         /// <summary>
         /// Guards every read and write of the slot array, since thread progress events may arrive
         /// from worker threads while the UI thread reads IsActive.
@@ -837,7 +838,7 @@ namespace FastLauncher
             }
             
             // Полный сброс всех слотов в UI 
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < _downloadSlots.Length; i++)
             {
                 // Total 100 with current 0 gives a 0% bar rather than relying on the zero-total
                 // branch.
